@@ -37,6 +37,7 @@ namespace Timpanist
             CameraDistance = Config.Bind("Camera", "Distance", 6.5f);
             CameraOffset = Config.Bind("Camera", "Horizontal Offset", 0.25f);
             LanguageAPI.Add("TIMPANIST_DEDICATED_ROLL", "Dedicated Roll");
+            RegisterBinding();
             // Content registration has to be subscribed during Awake, before the content manager
             // collects providers.
             RoR2.ContentManagement.ContentManager.collectContentPackProviders += Collect;
