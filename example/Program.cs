@@ -25,7 +25,7 @@ static class Program
             if (line.Length == 0 || line.StartsWith("#")) continue;
             Console.WriteLine("> " + line);
             try { Run(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
-            catch (CommandException e) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { Console.WriteLine("error: " + (e is CommandException ? e.Message : e.GetType().Name + ": " + e.Message)); }
         }
         return 0;
     }
@@ -38,8 +38,8 @@ static class Program
         if (!float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) throw new CommandException("not a number: " + words[index]);
         return value;
     }
-    static Vector3 Point(string[] words, int index, Vector3 fallback) =>
-        words.Length > index ? new Vector3(Number(words, index), Number(words, index + 1), Number(words, index + 2)) : fallback;
+    static Vector3 Point(string[] words, int index) => new Vector3(Number(words, index), Number(words, index + 1), Number(words, index + 2));
+    static Vector3 Point(string[] words, int index, Vector3 fallback) => words.Length > index ? Point(words, index) : fallback;
     static CharacterBody Player => player ? player : throw new CommandException("no survivor: use spawn first");
     static IEnumerable<ReadOnlyContentPack> Packs => ContentManager.allLoadedContentPacks;
     static SkillSlot Slot(string[] words)
@@ -78,11 +78,8 @@ static class Program
                 bodies.Add(monster);
                 Console.WriteLine("spawned #" + bodies.Count + " " + monster.name);
                 break;
-            case "wall":
-                StandIn.Wall(Point(words, 1, Vector3.zero), Point(words, 4, Vector3.zero));
-                if (words.Length < 7) throw new CommandException("expected x y z sx sy sz");
-                break;
-            case "aim": Player.inputBank.aimDirection = Point(words, 1, Vector3.forward).normalized; Number(words, 3); break;
+            case "wall": StandIn.Wall(Point(words, 1), Point(words, 4)); break;
+            case "aim": Player.inputBank.aimDirection = Point(words, 1).normalized; break;
             case "move": Player.inputBank.moveVector = new Vector3(Number(words, 1), 0f, Number(words, 2)); break;
             case "press": StandIn.Hold(Player, Slot(words), true); break;
             case "release": StandIn.Hold(Player, Slot(words), false); break;
@@ -96,7 +93,7 @@ static class Program
                 break;
             case "console":
                 if (words.Length < 2) throw new CommandException("expected a command name");
-                StandIn.RunCommand(words[1], Player);
+                if (!StandIn.RunCommand(words[1], Player)) throw new CommandException("unknown console command: " + words[1]);
                 break;
             case "status":
                 for (int i = 0; i < bodies.Count; i++) Console.WriteLine(Status(i + 1, bodies[i]));

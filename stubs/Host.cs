@@ -169,7 +169,6 @@ namespace RoR2
                     method.Invoke(null, new object[] { new ConCommandArgs { senderBody = sender } });
                     return true;
                 }
-            Console.WriteLine("[Warning:  Console] Unknown command: " + name);
             return false;
         }
     }
