@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Stun }
 
     public struct SerializableEntityStateType
     {
@@ -80,6 +80,6 @@ namespace EntityStates
             base.FixedUpdate();
             if (fixedAge >= duration) outer.SetNextStateToMain();
         }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Stun;
     }
 }

@@ -16,13 +16,13 @@ using UnityEngine;
 namespace RoR2
 {
     public enum TeamIndex { None = -1, Neutral, Player, Monster }
-    [Flags] public enum DamageType { Generic = 0, Stun1s = 1 << 5 }
+    [Flags] public enum DamageType { Generic = 0, Stun1s = 1 }
     public enum DamageTypeExtended { Generic }
-    public enum DamageSource { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
+    public enum DamageSource { Primary, Secondary, Utility, Special }
     public enum DamageColorIndex { Default }
     public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
     public enum ConVarFlags { None }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+    public enum ItemTier { Tier1, Tier2, Tier3 }
     public enum EquipmentIndex { None = -1 }
 
     public struct ProcChainMask { }
@@ -54,9 +54,9 @@ namespace RoR2
         public LayerMask mask => 1 << intVal;
         LayerIndex(int value) { intVal = value; }
         internal const int bodyLayer = 8;
-        public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex ragdoll = new LayerIndex(13);
-        public static readonly LayerIndex entityPrecise = new LayerIndex(17);
+        public static readonly LayerIndex world = new LayerIndex(10);
+        public static readonly LayerIndex ragdoll = new LayerIndex(12);
+        public static readonly LayerIndex entityPrecise = new LayerIndex(14);
     }
 
     public static class Util
@@ -99,7 +99,7 @@ namespace RoR2
         public string baseNameToken, subtitleNameToken;
         public float baseMaxHealth = 100f, levelMaxHealth, baseRegen, levelRegen, baseDamage = 12f, levelDamage, baseCrit = 1f, levelCrit,
             baseArmor, levelArmor, baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower,
-            baseAttackSpeed = 1f, levelAttackSpeed, sprintingSpeedMultiplier = 1.45f;
+            baseAttackSpeed = 1f, levelAttackSpeed, sprintingSpeedMultiplier = 1.5f;
         public int baseJumpCount = 1;
         public bool autoCalculateLevelStats = true, isSprinting, allSkillsDisabled;
         public Color bodyColor;
@@ -642,16 +642,16 @@ namespace RoR2
             root.transform.SetParent(holder.transform, false);
             root.layer = LayerIndex.bodyLayer;
             var body = Add<CharacterBody>(root);
-            body.baseNameToken = "COMMANDO_BODY_NAME"; body.baseMaxHealth = 110f; body.levelMaxHealth = 33f; body.baseRegen = 1f; body.levelRegen = .2f;
-            body.baseDamage = 12f; body.levelDamage = 2.4f; body.baseMoveSpeed = 7f; body.baseAcceleration = 80f;
+            // A sturdy target: its own plain numbers, enough health to take each of the survivor's skills once.
+            body.baseNameToken = "COMMANDO_NAME"; body.baseMaxHealth = 300f; body.baseDamage = 10f; body.baseMoveSpeed = 7f; body.baseAcceleration = 60f;
             var health = Add<HealthComponent>(root);
             Add<TeamComponent>(root); Add<InputBankTest>(root); Add<CharacterMotor>(root); Add<CharacterDirection>(root);
             var kinematic = Add<KinematicCharacterController.KinematicCharacterMotor>(root);
-            var capsule = Add<CapsuleCollider>(root); capsule.radius = .5f; capsule.height = 1.82f;
+            var capsule = Add<CapsuleCollider>(root); capsule.radius = .5f; capsule.height = 2f;
             kinematic.Capsule = capsule;
             var rigid = Add<Rigidbody>(root); rigid.mass = 100f; rigid.isKinematic = true;
             var locator = Add<SkillLocator>(root);
-            var slots = new[] { "FirePistol", "FireFMJ", "Roll", "Barrage" }.Select(n => { var s = Add<GenericSkill>(root); s.skillName = n; return s; }).ToArray();
+            var slots = new[] { "Primary", "Secondary", "Utility", "Special" }.Select(n => { var s = Add<GenericSkill>(root); s.skillName = n; return s; }).ToArray();
             locator.primary = slots[0]; locator.secondary = slots[1]; locator.utility = slots[2]; locator.special = slots[3];
             var bodyMachine = Add<EntityStateMachine>(root);
             bodyMachine.customName = "Body"; bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
@@ -661,25 +661,25 @@ namespace RoR2
             var hurt = Add<SetStateOnHurt>(root); hurt.targetStateMachine = bodyMachine; hurt.idleStateMachine = new[] { weapon };
             Add<CharacterDeathBehavior>(root).idleStateMachine = new[] { weapon };
             var cameraParams = ScriptableObject.CreateInstance<CharacterCameraParams>();
-            cameraParams.name = "ccpStandard"; cameraParams.data = new CharacterCameraParams.CameraData { pivotVerticalOffset = 1.37f, idealLocalCameraPos = new Vector3(0f, 0f, -10f) };
+            cameraParams.name = "CommandoCamera"; cameraParams.data = new CharacterCameraParams.CameraData { pivotVerticalOffset = 1f, idealLocalCameraPos = new Vector3(0f, 0f, -8f) };
             Add<CameraTargetParams>(root).cameraParams = cameraParams;
 
-            var modelBase = Child(root, "ModelBase", new Vector3(0f, -.91f, 0f));
-            var model = Child(modelBase, "mdlCommandoDualies", Vector3.zero);
+            var modelBase = Child(root, "ModelBase", new Vector3(0f, -1f, 0f));
+            var model = Child(modelBase, "CommandoModel", Vector3.zero);
             Add<ModelLocator>(root).modelTransform = model.transform;
             var characterModel = Add<CharacterModel>(model);
             var group = Add<HurtBoxGroup>(model);
             Add<ChildLocator>(model);
             var mesh = Child(model, "CommandoMesh", Vector3.zero);
-            var material = new Material(Shader.Find("Standard")) { name = "matCommandoDualies" };
+            var material = new Material(Shader.Find("Standard")) { name = "CommandoMaterial" };
             var renderer = Add<MeshRenderer>(mesh); renderer.sharedMaterial = material;
             Add<MeshFilter>(mesh).sharedMesh = new Mesh { name = "CommandoMesh" };
             characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = material } };
             characterModel.itemDisplayRuleSet = DisplayRules();
             Add<LODGroup>(model).SetLODs(new[] { new LOD(.1f, new Renderer[] { renderer }) });
-            var hurtBoxObject = Child(model, "HurtBox", new Vector3(0f, .91f, 0f));
+            var hurtBoxObject = Child(model, "HurtBox", new Vector3(0f, 1f, 0f));
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
-            var hurtCapsule = Add<CapsuleCollider>(hurtBoxObject); hurtCapsule.radius = .5f; hurtCapsule.height = 1.82f;
+            var hurtCapsule = Add<CapsuleCollider>(hurtBoxObject); hurtCapsule.radius = .5f; hurtCapsule.height = 2f;
             var hurtBox = Add<HurtBox>(hurtBoxObject);
             hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group; hurtBox.isBullseye = true;
             group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox; group.bullseyeCount = 1;
@@ -688,7 +688,7 @@ namespace RoR2
         static ItemDisplayRuleSet DisplayRules()
         {
             var rules = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
-            rules.name = "idrsCommando";
+            rules.name = "CommandoDisplayRules";
             (string, Vector3)[] entries = { ("Head", new Vector3(0f, .3f, 0f)), ("Chest", new Vector3(0f, .2f, .1f)), ("ThighL", new Vector3(0f, .4f, .3f)),
                 ("HandR", new Vector3(0f, .1f, 0f)), ("Pelvis", new Vector3(.1f, 0f, 0f)), ("Stomach", new Vector3(0f, 0f, .15f)) };
             rules.keyAssetRuleGroups = entries.Select(e => new ItemDisplayRuleSet.KeyAssetRuleGroup
@@ -702,7 +702,7 @@ namespace RoR2
             var root = new GameObject("CommandoMonsterMaster");
             root.transform.SetParent(holder.transform, false);
             Add<CharacterMaster>(root).bodyPrefab = Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
-            foreach (var (name, slot) in new[] { ("FireMainWeapon", SkillSlot.Primary), ("Strafe", SkillSlot.None) })
+            foreach (var (name, slot) in new[] { ("Shoot", SkillSlot.Primary), ("Chase", SkillSlot.None) })
             {
                 var driver = Add<AISkillDriver>(root);
                 driver.customName = name; driver.skillSlot = slot; driver.maxDistance = 50f; driver.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
