@@ -13,7 +13,7 @@ namespace Timpanist.Tests
         /// <summary>A target <paramref name="d"/> units from the origin, <paramref name="deg"/> degrees off the +z aim.</summary>
         static CharacterBody Target(float deg, float d) => SpawnTarget(d * Mathf.Sin(deg * Mathf.Deg2Rad), d * Mathf.Cos(deg * Mathf.Deg2Rad));
         static EntityStateMachine M(CharacterBody b, string name) => b.GetComponents<EntityStateMachine>().First(m => m.customName == name);
-        static float Hp(CharacterBody b) => b.healthComponent.health;
+        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
         static void Hold(CharacterBody b, SkillSlot slot, bool down = true) => StandIn.Hold(b, slot, down);
         static void Kill(CharacterBody b) => b.healthComponent.TakeDamage(new DamageInfo { damage = 1000f });
 
@@ -25,11 +25,11 @@ namespace Timpanist.Tests
             var miss = new[] { Target(39, 10), Target(0, 23), Target(180, 5) };
             Hold(s, SkillSlot.Primary);
             StandIn.Step(.6f);
-            Assert.All(hit, t => Assert.Equal(62f, Hp(t), 3));
-            Assert.All(miss, t => Assert.Equal(110f, Hp(t)));
+            Assert.All(hit, t => Assert.Equal(48f, Lost(t), 3));
+            Assert.All(miss, t => Assert.Equal(0f, Lost(t)));
             Assert.True(c.LeftFlash > 0f && c.RightFlash < 0f);
             StandIn.Step(.2f);
-            Assert.All(hit, t => Assert.Equal(14f, Hp(t), 3));
+            Assert.All(hit, t => Assert.Equal(96f, Lost(t), 3));
             Assert.InRange(c.RightFlash - c.LeftFlash, CavalryRules.StrikeDuration(1f), CavalryRules.StrikeDuration(1f) + .05f);
         }
 
@@ -40,13 +40,13 @@ namespace Timpanist.Tests
             Hold(s, SkillSlot.Secondary);
             StandIn.Step(.3f);
             Assert.IsType<RollState>(weapon.state);
-            Assert.Equal(110f - 2 * 2.88f, Hp(a), 3);
+            Assert.Equal(2 * 2.88f, Lost(a), 3);
             Assert.Equal(4.9f, a.moveSpeed, 3);
             StandIn.Step(2f);
             Assert.IsNotType<RollState>(weapon.state);
-            Assert.Equal(110f - 10 * 2.88f, Hp(a), 3);
+            Assert.Equal(10 * 2.88f, Lost(a), 3);
             Assert.Equal(7f, a.moveSpeed);
-            Assert.All(miss, t => Assert.Equal(110f, Hp(t)));
+            Assert.All(miss, t => Assert.Equal(0f, Lost(t)));
             Hold(s, SkillSlot.Secondary, false);
             StandIn.Step(5.5f);
             Assert.Equal(0, s.skillLocator.secondary.stock);
@@ -70,14 +70,14 @@ namespace Timpanist.Tests
             StandIn.Tick();
             Assert.IsType<ChargeState>(cavalry.state);
             Assert.Equal(50f, s.armor);
-            while (Hp(a) == 110f) StandIn.Tick();
-            Assert.Equal(68f, Hp(a), 3);
+            while (Lost(a) == 0f) StandIn.Tick();
+            Assert.Equal(42f, Lost(a), 3);
             StandIn.Step(.3f);
-            Assert.Equal(110f, Hp(near));
+            Assert.Equal(0f, Lost(near));
             StandIn.Step(.04f);
-            Assert.Equal(68f - 21.6f, Hp(a), 3);
-            Assert.Equal(110f - 21.6f, Hp(near), 3);
-            Assert.Equal(110f, Hp(far));
+            Assert.Equal(42f + 21.6f, Lost(a), 3);
+            Assert.Equal(21.6f, Lost(near), 3);
+            Assert.Equal(0f, Lost(far));
             float z = s.transform.position.z;
             StandIn.Tick();
             Assert.Equal(CavalryRules.ChargeSpeed(s.moveSpeed, 1f) * Time.fixedDeltaTime, s.transform.position.z - z, 3);
@@ -127,8 +127,8 @@ namespace Timpanist.Tests
             Hold(s, SkillSlot.Special);
             StandIn.Step(.2f);
             Assert.IsType<GrandAccentState>(M(s, "Weapon").state);
-            Assert.All(hit, t => { Assert.Equal(2f, Hp(t), 3); Assert.IsType<StunState>(M(t, "Body").state); });
-            Assert.All(miss, t => { Assert.Equal(110f, Hp(t)); Assert.IsNotType<StunState>(M(t, "Body").state); });
+            Assert.All(hit, t => { Assert.Equal(108f, Lost(t), 3); Assert.IsType<StunState>(M(t, "Body").state); });
+            Assert.All(miss, t => { Assert.Equal(0f, Lost(t)); Assert.IsNotType<StunState>(M(t, "Body").state); });
         }
 
         [Fact]
@@ -142,9 +142,9 @@ namespace Timpanist.Tests
             Assert.Equal(4.9f, a.moveSpeed, 3); Assert.Equal(5.74f, b.moveSpeed, 3); Assert.Equal(5.95f, c.moveSpeed, 3);
             Hold(s, SkillSlot.Primary);
             StandIn.Step(.2f);
-            Assert.Equal(110f - 4800f / 190f, Hp(a), 3);
-            Assert.Equal(110f - 4800f / 124f, Hp(b), 3);
-            Assert.Equal(70f, Hp(c), 3);
+            Assert.Equal(4800f / 190f, Lost(a), 3);
+            Assert.Equal(4800f / 124f, Lost(b), 3);
+            Assert.Equal(40f, Lost(c), 3);
         }
 
         [Fact]
@@ -178,11 +178,11 @@ namespace Timpanist.Tests
 
             var charger = SpawnSurvivor(50f, 0f); var target = SpawnTarget(50f, 8f);
             Hold(charger, SkillSlot.Utility); StandIn.Tick();
-            while (Hp(target) == 110f) StandIn.Tick();
+            while (Lost(target) == 0f) StandIn.Tick();
             Kill(charger); StandIn.Tick();
             Assert.IsType<Idle>(M(charger, "Cavalry").state);
             StandIn.Step(.5f);
-            Assert.Equal(68f, Hp(target), 3);
+            Assert.Equal(42f, Lost(target), 3);
         }
     }
 }
