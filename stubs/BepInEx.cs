@@ -70,15 +70,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
-        internal ConfigEntry(string section, string key, T defaultValue, string description, T value)
-        {
-            Section = section; Key = key; DefaultValue = defaultValue; Description = description; Value = value;
-        }
+        internal ConfigEntry(T value) { Value = value; }
         internal string Text => Value is bool b ? (b ? "true" : "false") : Convert.ToString(Value, CultureInfo.InvariantCulture);
     }
 
@@ -112,7 +105,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (stored.TryGetValue((section, key), out var text))
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description, value);
+            var entry = new ConfigEntry<T>(value);
             entries.RemoveAll(e => e.section == section && e.key == key);
             entries.Add((section, key, description, () => entry.Text));
             Save();

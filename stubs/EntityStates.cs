@@ -18,21 +18,18 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
-        public GameObject gameObject => outer.gameObject;
+        public float fixedAge;
         public Transform transform => outer.transform;
         public CharacterBody characterBody => outer.GetComponent<CharacterBody>();
         public InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         public SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
         public CharacterMotor characterMotor => outer.GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => outer.GetComponent<CharacterDirection>();
-        public HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         public bool isAuthority { get { var body = characterBody; return !body || body.hasEffectiveAuthority; } }
         public T GetComponent<T>() where T : class => outer.GetComponent<T>();
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
-        public virtual void Update() { age += Time.deltaTime; }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }

@@ -151,7 +151,6 @@ namespace RoR2
 
         /// <summary>Live objects and bodies in creation order.</summary>
         public static IEnumerable<GameObject> Objects => Engine.objects.Where(g => g);
-        public static IEnumerable<CharacterBody> Bodies => CharacterBody.instances.Where(b => b && b.gameObject.activeInHierarchy);
         public static IEnumerable<KeyValuePair<BuffDef, int>> BuffsOf(CharacterBody body) => body.Buffs;
 
         public static void SetFocus(bool focused) { Application.isFocused = focused; Engine.Broadcast("OnApplicationFocus", focused); }

@@ -22,7 +22,7 @@ namespace RoR2
     public enum DamageColorIndex { Default }
     public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
     public enum ConVarFlags { None }
-    public enum ItemTier { Tier1, Tier2, Tier3 }
+    public enum ItemTier { Tier1 }
     public enum EquipmentIndex { None = -1 }
 
     public struct ProcChainMask { }
@@ -258,7 +258,6 @@ namespace RoR2
             public bool down;
             bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             internal void Push(bool now) { wasDown = down; down = now; }
         }
         public Vector3 moveVector;
@@ -324,7 +323,6 @@ namespace RoR2
             if (nextState != null) { var next = nextState; nextState = null; SetState(next); }
             state?.FixedUpdate();
         }
-        void Update() => state?.Update();
         void SetState(EntityState next)
         {
             next.outer = this;
@@ -860,7 +858,7 @@ namespace RoR2.CharacterAI
     public sealed class AISkillDriver : MonoBehaviour
     {
         public enum TargetType { CurrentEnemy }
-        public enum MovementType { Stop, ChaseMoveTarget }
+        public enum MovementType { ChaseMoveTarget }
         public enum AimType { AtCurrentEnemy }
         public string customName;
         public SkillSlot skillSlot;

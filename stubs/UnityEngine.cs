@@ -180,7 +180,6 @@ namespace UnityEngine
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
         public Transform parent => parentTransform;
-        public int childCount => children.Count;
         Matrix4x4 LocalMatrix => Matrix4x4.TRS(localPos, localRot, localScl);
         public Matrix4x4 localToWorldMatrix => parentTransform == null ? LocalMatrix : parentTransform.localToWorldMatrix * LocalMatrix;
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -201,7 +200,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -318,7 +316,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetTexture(string property, Texture2D value) => values[property] = value;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : default;
     }
 
     public sealed class Texture2D : Object
@@ -333,7 +330,6 @@ namespace UnityEngine
         static Texture2D white;
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4, TextureFormat.RGBA32, false) { m_name = "white" };
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
         /// <summary>PNG only: checks the signature and the IHDR chunk and takes its size; pixels are not decoded.</summary>
         public bool LoadImage(byte[] data)
@@ -352,8 +348,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, m_name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, m_name = texture.name };
     }
 
     public sealed class Camera : Behaviour { }

@@ -167,7 +167,6 @@ namespace UnityEngine
         float[] m;
         float[] M => m ??= new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
         public float this[int row, int column] { get => M[row * 4 + column]; set => M[row * 4 + column] = value; }
-        public static Matrix4x4 identity => new Matrix4x4();
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {
             var r = new Matrix4x4();
