@@ -114,7 +114,6 @@ namespace RoR2
             return body;
         }
 
-        public static LocalUser LocalUser => LocalUserManager.readOnlyLocalUsersList.FirstOrDefault();
         public static void SetUIFocus(bool focused) { foreach (var user in LocalUserManager.readOnlyLocalUsersList) user.isUIFocused = focused; }
 
         /// <summary>Holds or lets go of one of the body's four skill buttons; the state is pushed at the next step.</summary>
@@ -149,7 +148,7 @@ namespace RoR2
         public static void Step(float seconds) { for (int i = (int)Math.Round(seconds / Time.fixedDeltaTime); i > 0; i--) Tick(); }
         static T[] Live<T>() where T : Behaviour => Engine.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).Where(c => c.enabled).ToArray();
 
-        /// <summary>Live objects and bodies in creation order.</summary>
+        /// <summary>Live objects in creation order.</summary>
         public static IEnumerable<GameObject> Objects => Engine.objects.Where(g => g);
         public static IEnumerable<KeyValuePair<BuffDef, int>> BuffsOf(CharacterBody body) => body.Buffs;
 

@@ -499,7 +499,6 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         internal CharacterBody body;
-        internal AISkillDriver currentDriver;
         void FixedUpdate()
         {
             if (!body || body.isPlayerControlled) return;
@@ -508,7 +507,6 @@ namespace RoR2
             if (drivers.Length == 0 || !input) return;
             Array.Clear(input.held, 0, 4);
             input.moveVector = Vector3.zero;
-            currentDriver = null;
             if (!body.healthComponent.alive) return;
             var team = body.teamComponent ? body.teamComponent.teamIndex : TeamIndex.None;
             var enemy = CharacterBody.instances.Where(b => b && b.gameObject.activeInHierarchy && b.healthComponent && b.healthComponent.alive && b.teamComponent && b.teamComponent.teamIndex != team)
@@ -523,7 +521,6 @@ namespace RoR2
                 if (distance < driver.minDistance || distance > driver.maxDistance) continue;
                 if (driver.requireSkillReady && (!slot || !slot.skillDef || slot.stock <= 0 || slot.stock < slot.skillDef.requiredStock)) continue;
                 if (driver.selectionRequiresTargetLoS && !sight) continue;
-                currentDriver = driver;
                 input.aimDirection = (enemy.corePosition - body.aimOrigin).normalized;
                 if (slot) input.held[(int)driver.skillSlot] = true;
                 if (driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget)
