@@ -37,9 +37,8 @@ namespace RoR2
             Run.instance = null;
             steps = 0; SetTime();
             Application.isFocused = true; Application.isBatchMode = false;
-            Seed(1);
+            random = new System.Random(1);
         }
-        public static void Seed(int seed) => random = new System.Random(seed);
         public static void SetConfigPath(string path) => Paths.ConfigPath = path;
         public static void SetBatchMode(bool batchMode) => Application.isBatchMode = batchMode;
 
@@ -153,7 +152,6 @@ namespace RoR2
         public static IEnumerable<KeyValuePair<BuffDef, int>> BuffsOf(CharacterBody body) => body.Buffs;
 
         public static void SetFocus(bool focused) { Application.isFocused = focused; Engine.Broadcast("OnApplicationFocus", focused); }
-        public static void SetPaused(bool paused) => Engine.Broadcast("OnApplicationPause", paused);
 
         /// <summary>Runs a [ConCommand] static method of a loaded plug-in's assembly by its name; false when none has it.</summary>
         public static bool RunCommand(string name, CharacterBody sender)
