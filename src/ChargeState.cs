@@ -22,7 +22,7 @@ namespace Timpanist
             // back to facing when that is near zero.
             if(direction.sqrMagnitude<.1f) direction=Vector3.ProjectOnPlane(inputBank.moveVector.sqrMagnitude>.01f?inputBank.moveVector:inputBank.aimDirection,Vector3.up).normalized;
             if(direction.sqrMagnitude<.1f) direction=transform.forward;
-            previous += direction * 1.7f; crit=characterBody.RollCrit(); c.GrantPoise(1f, true); c.ChargeFlash = Time.time; PresentationAudio.Strike(characterBody,false,.45f);
+            previous += direction * 1.7f; crit=characterBody.RollCrit(); c.GrantPoise(CavalryRules.ChargeDuration, true); c.ChargeFlash = Time.time; PresentationAudio.Strike(characterBody,false,.45f);
         }
         public override void FixedUpdate()
         {
@@ -40,13 +40,13 @@ namespace Timpanist
             {
                 // Gaps of 8 m or more are skipped so a teleport does not sweep the ground in
                 // between.
-                if(Vector3.Distance(previous,center)<8f) Combat.Sweep(characterBody,previous,center,1.4f,3.5f,1f,crit,hit,afterbeatHits);
+                if(Vector3.Distance(previous,center)<8f) Combat.Sweep(characterBody,previous,center,1.4f,CavalryRules.ChargeDamage,1f,crit,hit,afterbeatHits);
                 previous=center;
             }
             visualTick -= Time.fixedDeltaTime;
             if(visualTick<=0f) { visualTick=.1f; ImpactVisual.LocalLance(characterBody,direction); }
             if(!isAuthority) return;
-            if(fixedAge >= 1f || !c.InputAllowed() || skillLocator.utility.skillDef != Content.Charge) { outer.SetNextStateToMain(); return; }
+            if(fixedAge >= CavalryRules.ChargeDuration || !c.InputAllowed() || skillLocator.utility.skillDef != Content.Charge) { outer.SetNextStateToMain(); return; }
             Vector3 move = Vector3.ProjectOnPlane(inputBank.moveVector, Vector3.up);
             if(move.sqrMagnitude>.01f) direction=Vector3.RotateTowards(direction,move.normalized,95f*Mathf.Deg2Rad*Time.fixedDeltaTime,0f);
             // Removes the sprint multiplier so sprinting does not stack with the charge speed.

@@ -51,13 +51,13 @@ namespace Timpanist
         /// 400%. Impact visuals stop after 12 targets, but every target still takes damage.
         /// </summary>
         public static void Strike(CharacterBody body,Tuning mode,bool right)
-        {var aim=Aim(body);var seen=new HashSet<HealthComponent>();Area(body,aim.origin,aim.direction,22f,38f,4f,1f,DamageSource.Primary,body.RollCrit(),false,seen,100f);int emitted=0;foreach(var target in seen)if(target&&target.body&&emitted++<12)ImpactVisual.Emit(body,target.body.corePosition,aim.direction,.8f,ImpactKind.HeavyContact);}
+        {var aim=Aim(body);var seen=new HashSet<HealthComponent>();Area(body,aim.origin,aim.direction,CavalryRules.StrikeRange,CavalryRules.StrikeAngle,CavalryRules.StrikeDamage,1f,DamageSource.Primary,body.RollCrit(),false,seen,100f);int emitted=0;foreach(var target in seen)if(target&&target.body&&emitted++<12)ImpactVisual.Emit(body,target.body.corePosition,aim.direction,.8f,ImpactKind.HeavyContact);}
         /// <summary>
         /// The 14-unit, 50-degree cone applies MidFull for only 0.35s, so the slow lasts only while
         /// repeated calls keep refreshing it.
         /// </summary>
         public static void Roll(CharacterBody body)
-        {var aim=Aim(body);var seen=new HashSet<HealthComponent>();Area(body,aim.origin,aim.direction,14f,50f,CavalryRules.RollDamage(body.attackSpeed),.12f,DamageSource.Secondary,body.RollCrit(),false,seen,130f);foreach(var target in seen)if(target&&target.body)target.body.AddTimedBuff(Content.MidFull,.35f);}
+        {var aim=Aim(body);var seen=new HashSet<HealthComponent>();Area(body,aim.origin,aim.direction,CavalryRules.RollRange,CavalryRules.RollAngle,CavalryRules.RollDamage(body.attackSpeed),.12f,DamageSource.Secondary,body.RollCrit(),false,seen,130f);foreach(var target in seen)if(target&&target.body)target.body.AddTimedBuff(Content.MidFull,.35f);}
     }
     public static class Content
     {

@@ -25,7 +25,7 @@ namespace Timpanist
                 if(NetworkServer.active) Combat.Strike(characterBody, mode, right);
                 // Presentation errors are caught so a visual fault cannot cancel the stroke or its
                 // state exit.
-                try { PresentationAudio.Strike(characterBody, right, 1f); PressureVisual.Emit(characterBody, Tuning.Mid, 22f, true, 1f); SonicBurst.AtDrum(characterBody, right, Tuning.Mid); } catch(System.Exception ex){ Plugin.Log("Strike presentation: " + ex.Message); }
+                try { PresentationAudio.Strike(characterBody, right, 1f); PressureVisual.Emit(characterBody, Tuning.Mid, CavalryRules.StrikeRange, true, 1f); SonicBurst.AtDrum(characterBody, right, Tuning.Mid); } catch(System.Exception ex){ Plugin.Log("Strike presentation: " + ex.Message); }
                 if(isAuthority) AddRecoil(-1.2f, -.6f, -.3f, .3f); } }
             if(isAuthority && (!c.InputAllowed() || fixedAge >= CavalryRules.StrikeDuration(attackSpeed))) outer.SetNextStateToMain();
         }
@@ -49,7 +49,7 @@ namespace Timpanist
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            bool stop = !c.InputAllowed() || skillLocator.secondary.skillDef != Content.Right || fixedAge >= 2f;
+            bool stop = !c.InputAllowed() || skillLocator.secondary.skillDef != Content.Right || fixedAge >= CavalryRules.RollDuration;
             if(isAuthority && (!inputBank.skill2.down || stop)) { outer.SetNextStateToMain(); return; }
             // Once a stop condition is met, non-authority copies only hide the visual and wait for
             // the authority to exit.
@@ -57,11 +57,11 @@ namespace Timpanist
             c.VisualMask = 1;
             // The next tick time is kept on the controller, so re-entering the roll cannot hit
             // faster than once per 0.2 s.
-            if(NetworkServer.active && Time.fixedTime >= c.NextEffectTick) { c.NextEffectTick = Time.fixedTime + .2f; Combat.Roll(characterBody); }
+            if(NetworkServer.active && Time.fixedTime >= c.NextEffectTick) { c.NextEffectTick = Time.fixedTime + CavalryRules.RollTick; Combat.Roll(characterBody); }
             visualTick -= Time.fixedDeltaTime;
             // Adding to visualTick instead of resetting it keeps the average rate at four bursts a
             // second when frames vary.
-            if(visualTick <= 0f) { visualTick += .25f; PressureVisual.Emit(characterBody, Tuning.Low, 14f, false, 1f); }
+            if(visualTick <= 0f) { visualTick += .25f; PressureVisual.Emit(characterBody, Tuning.Low, CavalryRules.RollRange, false, 1f); }
         }
         public override void OnExit() { if(c) c.VisualMask = 0; base.OnExit(); }
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
@@ -79,7 +79,7 @@ namespace Timpanist
             base.FixedUpdate();
             // A 25 m area hit on the server, with a fresh hit set so each target is struck at most
             // once. Both drums sound at 0.85 volume.
-            if(!fired && fixedAge >= CavalryRules.ContactTime(speed)) { fired=true; if(c.InputAllowed()) { Ray a=Combat.Aim(characterBody); if(NetworkServer.active) { Combat.Area(characterBody,a.origin,a.direction,25f,55f,9f,1f,DamageSource.Special,characterBody.RollCrit(),true,new System.Collections.Generic.HashSet<HealthComponent>(),10f); ImpactVisual.Emit(characterBody,a.origin,a.direction,25f,ImpactKind.Grand); } PresentationAudio.Strike(characterBody,false,.85f); PresentationAudio.Strike(characterBody,true,.85f); SonicBurst.AtDrum(characterBody,false,Tuning.High); SonicBurst.AtDrum(characterBody,true,Tuning.High); if(isAuthority)AddRecoil(-2.2f,-1.4f,-.5f,.5f); } }
+            if(!fired && fixedAge >= CavalryRules.ContactTime(speed)) { fired=true; if(c.InputAllowed()) { Ray a=Combat.Aim(characterBody); if(NetworkServer.active) { Combat.Area(characterBody,a.origin,a.direction,CavalryRules.GrandRange,CavalryRules.GrandAngle,CavalryRules.GrandDamage,1f,DamageSource.Special,characterBody.RollCrit(),true,new System.Collections.Generic.HashSet<HealthComponent>(),10f); ImpactVisual.Emit(characterBody,a.origin,a.direction,CavalryRules.GrandRange,ImpactKind.Grand); } PresentationAudio.Strike(characterBody,false,.85f); PresentationAudio.Strike(characterBody,true,.85f); SonicBurst.AtDrum(characterBody,false,Tuning.High); SonicBurst.AtDrum(characterBody,true,Tuning.High); if(isAuthority)AddRecoil(-2.2f,-1.4f,-.5f,.5f); } }
             // Lasts 0.8/speed, floored at 0.22 s; at speed 2 that gives 0.4 s.
             if(isAuthority && (!c.InputAllowed()||fixedAge>=Mathf.Max(.22f,.8f/speed))) outer.SetNextStateToMain();
         }

@@ -47,14 +47,14 @@ namespace Timpanist {
             if(!Body.healthComponent.alive) pending.Clear();
             else
             for(int i=pending.Count-1;i>=0;i--){PendingBeat beat=pending[i];if(Time.fixedTime<beat.at)continue;pending.RemoveAt(i);Vector3 point=beat.target&&beat.target.body?beat.target.body.corePosition:beat.point;
-                Combat.Area(Body,point,Vector3.forward,5f,180f,1.8f,.35f,DamageSource.Utility,beat.crit,false,beat.hit,100f);
-                ImpactVisual.Emit(Body,point,Vector3.forward,5f,ImpactKind.Afterbeat);}
+                Combat.Area(Body,point,Vector3.forward,CavalryRules.AfterbeatRadius,180f,CavalryRules.AfterbeatDamage,.35f,DamageSource.Utility,beat.crit,false,beat.hit,100f);
+                ImpactVisual.Emit(Body,point,Vector3.forward,CavalryRules.AfterbeatRadius,ImpactKind.Afterbeat);}
         }
         /// <summary>
         /// Host only, and capped at 64 queued beats; the shared set is passed to each hit, so one
         /// set can span several beats.
         /// </summary>
-        public void QueueAfterbeat(HealthComponent target, Vector3 point, bool crit, HashSet<HealthComponent> shared){ if(!NetworkServer.active||pending.Count>=64)return;pending.Add(new PendingBeat{target=target,point=point,crit=crit,at=Time.fixedTime+.32f,hit=shared});ImpactVisual.Emit(Body,point,Vector3.forward,1.5f,ImpactKind.ChargeContact); }
+        public void QueueAfterbeat(HealthComponent target, Vector3 point, bool crit, HashSet<HealthComponent> shared){ if(!NetworkServer.active||pending.Count>=64)return;pending.Add(new PendingBeat{target=target,point=point,crit=crit,at=Time.fixedTime+CavalryRules.AfterbeatDelay,hit=shared});ImpactVisual.Emit(Body,point,Vector3.forward,1.5f,ImpactKind.ChargeContact); }
         /// <summary>
         /// Each call resets the expiry from now rather than extending it, and the buff is added
         /// only once.
