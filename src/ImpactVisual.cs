@@ -59,7 +59,7 @@ namespace Timpanist
             EffectData data = effect.effectData;
             ImpactKind kind = (ImpactKind)data.genericUInt;
             // Lifetimes in seconds: Lance 0.18, Grand 0.50, every other kind 0.32.
-            float life = kind == ImpactKind.Lance ? 0.18f : (kind == ImpactKind.ChargeContact ? 0.32f : (kind == ImpactKind.Grand ? 0.50f : 0.32f));
+            float life = kind == ImpactKind.Lance ? 0.18f : kind == ImpactKind.Grand ? 0.50f : 0.32f;
             if (!initialized) {
                 initialized = true;
                 Color color = kind == ImpactKind.Afterbeat || kind == ImpactKind.Grand
@@ -74,9 +74,9 @@ namespace Timpanist
                     line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     line.receiveShadows = false; lines[band] = line;
                 }
-                // Only Afterbeat and the default kind play a drum strike. Afterbeat uses the right
-                // drum at gain 0.8, and the default kind the left at 0.6.
-                if (kind == ImpactKind.Afterbeat || kind == default(ImpactKind)) {
+                // Only Afterbeat and ChargeContact play a drum strike. Afterbeat uses the right
+                // drum at gain 0.8, and ChargeContact the left at 0.6.
+                if (kind == ImpactKind.Afterbeat || kind == ImpactKind.ChargeContact) {
                     GameObject target = data.ResolveNetworkedObjectReference(); CharacterBody body = target ? target.GetComponent<CharacterBody>() : null;
                     TimpanistController c = body ? body.GetComponent<TimpanistController>() : null;
                     // A 0.09 s gap per body stops several overlapping impacts from stacking
@@ -107,14 +107,14 @@ namespace Timpanist
                                         + binormal * (Mathf.Sin(phaseAngle + band * 2.1f) * amount);
                     } else if (kind == ImpactKind.Grand) {
                         // A continuous arc grows forward, with three offset bands.
-                        phaseAngle = Mathf.Lerp(-55f, 55f, along01) * Mathf.Deg2Rad;
+                        phaseAngle = Mathf.Lerp(-CavalryRules.GrandAngle, CavalryRules.GrandAngle, along01) * Mathf.Deg2Rad;
                         Vector3 ahead = normal * Mathf.Cos(phaseAngle) + side * Mathf.Sin(phaseAngle);
                         // Each band starts 0.07 later in t, so the three arcs trail one another.
                         a = data.origin + ahead * data.scale * Mathf.Clamp01(t - band * 0.07f) + binormal * (band - 1) * (0.3f + t);
                     } else {
-                        // The default kind shrinks from the full radius to 30% of it. Other ring
+                        // ChargeContact shrinks from the full radius to 30% of it. Other ring
                         // kinds expand as the square root of t.
-                        float radius = data.scale * (kind == default(ImpactKind) ? (1f - 0.7f * t) : Mathf.Sqrt(t));
+                        float radius = data.scale * (kind == ImpactKind.ChargeContact ? (1f - 0.7f * t) : Mathf.Sqrt(t));
                         Vector3 up = band == 0 ? Vector3.forward : (band == 1 ? Vector3.up : new Vector3(0f, 0.707f, 0.707f));
                         a = data.origin + (Vector3.right * Mathf.Cos(phaseAngle) + up * Mathf.Sin(phaseAngle)) * radius;
                     }

@@ -9,8 +9,7 @@ namespace Timpanist
         internal static Material Template;
         private Mesh mesh; private Material material; private float age, duration, radius, strength; private Tuning mode; private bool strike; private CharacterBody body;
         /// <summary>
-        /// Each band has Segments + 1 = 65 vertex pairs. The literal 65s and 64s below assume this
-        /// value.
+        /// Each band has Segments + 1 = 65 vertex pairs.
         /// </summary>
         private const int Segments = 64;
         private Vector3[] vertices; private int[] triangles;
@@ -31,7 +30,7 @@ namespace Timpanist
             GameObject go = null;
             try
             {
-                go = new GameObject((primary ? "TimpanistSonicStrike" : "TimpanistSonicField"));
+                go = new GameObject(primary ? "TimpanistSonicStrike" : "TimpanistSonicField");
                 var v = go.AddComponent<PressureVisual>(); v.body = body; v.mode = mode; v.radius = size; v.strike = primary; v.strength = strength;
                 v.duration = primary ? .4f : .5f;
                 var ray = Combat.Aim(body);
@@ -39,11 +38,11 @@ namespace Timpanist
                 v.material = CreateMaterial(ColorFor(mode));
                 // 3 bands × 65 pairs × 2 = 390 vertices. Each segment has four triangles, 12
                 // indices, so 3 × 64 × 12 = 2304 indices.
-                v.mesh = new Mesh { name = "TimpanistWaveRibbon" }; v.vertices = new Vector3[3 * 65 * 2]; v.triangles = new int[(3 * (Segments) * 2) * 6]; var triIndex = 0;
+                v.mesh = new Mesh { name = "TimpanistWaveRibbon" }; v.vertices = new Vector3[3 * (Segments + 1) * 2]; v.triangles = new int[3 * Segments * 2 * 6]; var triIndex = 0;
                 for (var band = 0; band < 3; band++) { for (var s = 0; s < Segments; s++) {
                     // Each quad is listed in both windings so it shows from either side without a
                     // double-sided shader.
-                    var a = band * 65 * 2 + s * 2; foreach (var index in new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3, a + 1, a + 2, a, a + 3, a + 2, a + 1 }) { v.triangles[triIndex++] = index; }
+                    var a = band * (Segments + 1) * 2 + s * 2; foreach (var index in new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3, a + 1, a + 2, a, a + 3, a + 2, a + 1 }) { v.triangles[triIndex++] = index; }
                 } }
                 go.AddComponent<MeshFilter>().sharedMesh = v.mesh;
                 var r = go.AddComponent<MeshRenderer>(); r.sharedMaterial = v.material; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false;
@@ -74,12 +73,12 @@ namespace Timpanist
                 {
                     // Strikes fan ±38 degrees, fields ±50, centred on the aim direction in local
                     // space.
-                    var a = Mathf.Lerp(-(strike?38f:50f), strike?38f:50f, s / 64f) * Mathf.Deg2Rad;
+                    var a = Mathf.Lerp(-(strike?CavalryRules.StrikeAngle:CavalryRules.RollAngle), strike?CavalryRules.StrikeAngle:CavalryRules.RollAngle, s / (float)Segments) * Mathf.Deg2Rad;
                     var dir = new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a));
                     // The outer bands spread vertically from 0.3 to 0.9 as they expand; the middle
                     // band stays level.
                     var center = dir * rr + Vector3.up * ((band - 1) * (.3f + f * .6f));
-                    var i = (band * 65 + s) * 2; vertices[i] = center - dir * thickness; vertices[i + 1] = center + dir * thickness;
+                    var i = (band * (Segments + 1) + s) * 2; vertices[i] = center - dir * thickness; vertices[i + 1] = center + dir * thickness;
                 }
             }
             mesh.vertices = vertices; mesh.triangles = triangles; mesh.RecalculateNormals(); mesh.RecalculateBounds();
