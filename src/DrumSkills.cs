@@ -91,7 +91,7 @@ namespace Timpanist
         /// <summary>
         /// Eight diamonds with 6 vertices and 8 triangles each (24 indices).
         /// </summary>
-        readonly Vector3[] v=new Vector3[8*6]; readonly int[] ix=new int[8*24]; Mesh mesh; Material material; float age;
+        readonly Vector3[] vertices=new Vector3[8*6]; readonly int[] triangles=new int[8*24]; Mesh mesh; Material material; float age;
         public static void AtDrum(CharacterBody body, bool right, Tuning pitch)
         {
             if(!body.modelLocator || !body.modelLocator.modelTransform || !PressureVisual.Template) return;
@@ -99,7 +99,7 @@ namespace Timpanist
             if(!strike) return;
             // The index pattern for one diamond is offset by 6 per diamond, giving 192 indices in
             // all.
-            var obj=new GameObject("TimpanistContactParticles"); obj.transform.position=strike.position; var v=obj.AddComponent<SonicBurst>(); v.material=PressureVisual.CreateMaterial(PressureVisual.ColorFor(pitch)); v.mesh=new Mesh{name="TimpanistContactDiamonds"}; obj.AddComponent<MeshFilter>().sharedMesh=v.mesh; obj.AddComponent<MeshRenderer>().sharedMaterial=v.material; int[] q={0,2,4,2,1,4,1,3,4,3,0,4,2,0,5,1,2,5,3,1,5,0,3,5}; for(int d=0; d<8; d++) for(int i=0; i<24; i++) v.ix[d*24+i]=q[i]+d*6; v.Draw();
+            var obj=new GameObject("TimpanistContactParticles"); obj.transform.position=strike.position; var burst=obj.AddComponent<SonicBurst>(); burst.material=PressureVisual.CreateMaterial(PressureVisual.ColorFor(pitch)); burst.mesh=new Mesh{name="TimpanistContactDiamonds"}; obj.AddComponent<MeshFilter>().sharedMesh=burst.mesh; obj.AddComponent<MeshRenderer>().sharedMaterial=burst.material; int[] pattern={0,2,4,2,1,4,1,3,4,3,0,4,2,0,5,1,2,5,3,1,5,0,3,5}; for(int d=0; d<8; d++) for(int i=0; i<24; i++) burst.triangles[d*24+i]=pattern[i]+d*6; burst.Draw();
         }
         /// <summary>
         /// Lives 0.24 s; the mesh and material it owns are freed in OnDestroy.
@@ -109,7 +109,7 @@ namespace Timpanist
         /// Diamonds spread outward and rise at 0.7 of that rate, shrinking linearly to zero size at
         /// 0.24 s.
         /// </summary>
-        void Draw() { for(int i=0;i<8;i++){float a=i*Mathf.PI/4f; Vector3 c=new Vector3(Mathf.Cos(a)*age, age*.7f, Mathf.Sin(a)*age); float s=.04f*(1f-age/.24f); v[i*6]=c+Vector3.right*s;v[i*6+1]=c-Vector3.right*s;v[i*6+2]=c+Vector3.up*s;v[i*6+3]=c-Vector3.up*s;v[i*6+4]=c+Vector3.forward*s;v[i*6+5]=c-Vector3.forward*s;}mesh.vertices=v;mesh.triangles=ix;mesh.RecalculateNormals();mesh.RecalculateBounds(); }
+        void Draw() { for(int i=0;i<8;i++){float a=i*Mathf.PI/4f; Vector3 c=new Vector3(Mathf.Cos(a)*age, age*.7f, Mathf.Sin(a)*age); float s=.04f*(1f-age/.24f); vertices[i*6]=c+Vector3.right*s;vertices[i*6+1]=c-Vector3.right*s;vertices[i*6+2]=c+Vector3.up*s;vertices[i*6+3]=c-Vector3.up*s;vertices[i*6+4]=c+Vector3.forward*s;vertices[i*6+5]=c-Vector3.forward*s;}mesh.vertices=vertices;mesh.triangles=triangles;mesh.RecalculateNormals();mesh.RecalculateBounds(); }
         void OnDestroy() { if(mesh) Destroy(mesh); if(material) Destroy(material); }
     }
 

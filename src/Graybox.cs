@@ -225,11 +225,11 @@ namespace Timpanist {
             cm.baseLightInfos = Array.Empty<CharacterModel.LightInfo>();
             cm.itemDisplayRuleSet = DisplayRules.Mounted(cm.itemDisplayRuleSet);
             var group = model.GetComponent<HurtBoxGroup>();
-            var co = Content.Anchor(model, "TimpanistHurtCapsule", new Vector3(0f, 1.1f, 0f));
-            co.gameObject.layer = LayerIndex.entityPrecise.intVal;
-            var capsule = co.gameObject.AddComponent<CapsuleCollider>();
+            var hurtAnchor = Content.Anchor(model, "TimpanistHurtCapsule", new Vector3(0f, 1.1f, 0f));
+            hurtAnchor.gameObject.layer = LayerIndex.entityPrecise.intVal;
+            var capsule = hurtAnchor.gameObject.AddComponent<CapsuleCollider>();
             capsule.radius = .48f; capsule.height = 2.2f; capsule.isTrigger = false;
-            var box = co.gameObject.AddComponent<HurtBox>();
+            var box = hurtAnchor.gameObject.AddComponent<HurtBox>();
             box.healthComponent = body.GetComponent<HealthComponent>();
             box.isBullseye = true; box.hurtBoxGroup = group; box.indexInGroup = 0;
             // A single capsule serves as the main hurt box and the only bullseye, so its index in

@@ -11,7 +11,7 @@ namespace Timpanist
         /// Bone lookup by name; with duplicate names under the model, the last transform visited by
         /// GetComponentsInChildren wins.
         /// </summary>
-        private readonly Dictionary<string, Transform> n = new();
+        private readonly Dictionary<string, Transform> nodes = new();
         /// <summary>
         /// Bind-pose local rotations captured once in Start; every pose is applied relative to
         /// these, so offsets never accumulate across frames.
@@ -37,7 +37,7 @@ namespace Timpanist
         {
             foreach (var t in GetComponentsInChildren<Transform>())
             {
-                n[t.name] = t;
+                nodes[t.name] = t;
                 rotation[t.name] = t.localRotation;
                 position[t.name] = t.localPosition;
             }
@@ -47,7 +47,7 @@ namespace Timpanist
 
         private void Rotate(string name, Vector3 v)
         {
-            if (n.TryGetValue(name, out Transform t))
+            if (nodes.TryGetValue(name, out Transform t))
                 t.localRotation = rotation[name] * Quaternion.Euler(v);
         }
 
@@ -85,7 +85,7 @@ namespace Timpanist
             {
                 // The collapse eases from 0 to 1 over 0.85 s, then holds the final pose.
                 var d = Mathf.SmoothStep(0f, 1f, (Time.time - deathAt) / 0.85f);
-                if (n.TryGetValue("Root", out Transform r)) { r.localRotation = Quaternion.Euler(0f, 0f, -68f * d); r.localPosition = new Vector3(0f, -0.18f * d, 0f); }
+                if (nodes.TryGetValue("Root", out Transform r)) { r.localRotation = Quaternion.Euler(0f, 0f, -68f * d); r.localPosition = new Vector3(0f, -0.18f * d, 0f); }
                 foreach (var s in legs) { Rotate("Leg" + s, new Vector3(-35f * d, 0f, 0f)); Rotate("Knee" + s, new Vector3(70f * d, 0f, 0f)); }
                 Rotate("RiderChest", new Vector3(40f * d, 0f, 12f * d));
                 Rotate("HorseNeck", new Vector3(30f * d, 0f, 0f));
@@ -115,7 +115,7 @@ namespace Timpanist
             // Mask 1 and mask 2 are the two held stances. Any other value leaves the chest
             // centred.
             var leanShift = mask == 1 ? -0.26f : mask == 2 ? 0.26f : 0f;
-            if (n.TryGetValue("RiderChest", out Transform chest))
+            if (nodes.TryGetValue("RiderChest", out Transform chest))
             {
                 // Body-language read of the held stance: mask left shifts clearly left, mask right shifts clearly right.
                 chest.localPosition = position["RiderChest"] + new Vector3(leanShift, 0f, 0f);
@@ -162,8 +162,8 @@ namespace Timpanist
         private void AnimateHand(string side, int drum, float lift, bool rolling)
         {
             // The arm is skipped when any of its bones or the target drum head is missing.
-            if (!n.TryGetValue("Shoulder" + side, out Transform shoulder) || !n.TryGetValue("Elbow" + side, out Transform elbow) ||
-                !n.TryGetValue("Hand" + side, out Transform hand) || !n.TryGetValue(drum == 0 ? "HeadStrikeL" : "HeadStrikeR", out Transform target)) { return; }
+            if (!nodes.TryGetValue("Shoulder" + side, out Transform shoulder) || !nodes.TryGetValue("Elbow" + side, out Transform elbow) ||
+                !nodes.TryGetValue("Hand" + side, out Transform hand) || !nodes.TryGetValue(drum == 0 ? "HeadStrikeL" : "HeadStrikeR", out Transform target)) { return; }
             // Solve fresh from imported local bind rotations every frame so repeated strokes never accumulate offsets.
             // IK aims the hand between a ready point above the drum head and a raised staging point by the shoulder.
             shoulder.localRotation = rotation[shoulder.name]; elbow.localRotation = rotation[elbow.name]; hand.localRotation = rotation[hand.name];
@@ -177,7 +177,7 @@ namespace Timpanist
             var wrist = Vector3.Lerp(ready, stage, Mathf.SmoothStep(0f, 1f, lift)) + transform.TransformVector(new Vector3(0f, 0f, 0.1f * Mathf.Sin(Mathf.PI * lift)));
             // The pole points outward and forward from the chest so the elbows bend out to the
             // sides.
-            Solve(shoulder, elbow, hand, wrist, n["RiderChest"].TransformDirection(new Vector3(side == "L" ? -1 : 1, 0f, 2f)));
+            Solve(shoulder, elbow, hand, wrist, nodes["RiderChest"].TransformDirection(new Vector3(side == "L" ? -1 : 1, 0f, 2f)));
             // The mallet shaft lies roughly along the hand's local +Z; point it at the drum head at rest and upward as it lifts.
             var handLocalLongAxis = new Vector3(side == "L" ? -.04f : .04f, -.1f, .295f);
             var forwardTarget = Vector3.Slerp((rest - hand.position).normalized, transform.TransformDirection(new Vector3(0f, 1f, -0.1f)), lift);

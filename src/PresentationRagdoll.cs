@@ -39,7 +39,7 @@ namespace Timpanist
                 var colliders = new List<Collider>();
                 // Adds a rigidbody and box collider to the named bone. Missing bones are skipped,
                 // so the part list tolerates rigs without some of them.
-                Action<string,float,Vector3,Vector3> body_part = (name, mass, center, size) =>
+                Action<string,float,Vector3,Vector3> bodyPart = (name, mass, center, size) =>
                 {
                     if (!nodes.TryGetValue(name, out Transform t)) { return; }
                     t.gameObject.layer = LayerIndex.ragdoll.intVal;
@@ -50,20 +50,20 @@ namespace Timpanist
                     // Kinematic until all joints are set up; released together below.
                     rigid[name] = r; colliders.Add(c);
                 };
-                body_part("HorsePelvis", 28, Vector3.zero, new Vector3(.55f, .55f, .65f));
-                body_part("HorseChest", 30, Vector3.zero, new Vector3(.55f, .65f, .65f));
-                body_part("HorseNeck", 8, new Vector3(0, .2f, .14f), new Vector3(.25f, .45f, .35f));
-                body_part("HorseHead", 6, new Vector3(0, -.04f, .15f), new Vector3(.27f, .3f, .5f));
-                body_part("Saddle", 4, Vector3.zero, new Vector3(.45f, .12f, .55f));
-                body_part("RiderPelvis", 7, Vector3.zero, new Vector3(.3f, .2f, .3f));
-                body_part("RiderChest", 12, new Vector3(0, .12f, 0), new Vector3(.45f, .4f, .33f));
-                body_part("Helmet", 4, Vector3.zero, new Vector3(.22f, .28f, .25f));
+                bodyPart("HorsePelvis", 28, Vector3.zero, new Vector3(.55f, .55f, .65f));
+                bodyPart("HorseChest", 30, Vector3.zero, new Vector3(.55f, .65f, .65f));
+                bodyPart("HorseNeck", 8, new Vector3(0, .2f, .14f), new Vector3(.25f, .45f, .35f));
+                bodyPart("HorseHead", 6, new Vector3(0, -.04f, .15f), new Vector3(.27f, .3f, .5f));
+                bodyPart("Saddle", 4, Vector3.zero, new Vector3(.45f, .12f, .55f));
+                bodyPart("RiderPelvis", 7, Vector3.zero, new Vector3(.3f, .2f, .3f));
+                bodyPart("RiderChest", 12, new Vector3(0, .12f, 0), new Vector3(.45f, .4f, .33f));
+                bodyPart("Helmet", 4, Vector3.zero, new Vector3(.22f, .28f, .25f));
                 foreach (var side in new[] { "L", "R" })
                 {
-                    body_part("Shoulder" + side, 2, new Vector3(side == "L" ? -.06f : .06f, -.1f, 0), new Vector3(.14f, .26f, .16f));
-                    body_part("Elbow" + side, 1.5f, new Vector3(side == "L" ? -.07f : .07f, -.07f, 0), new Vector3(.18f, .2f, .14f));
-                    body_part("Thigh" + side, 3, new Vector3(side == "L" ? -.1f : .1f, -.2f, .1f), new Vector3(.18f, .4f, .22f));
-                    foreach (var part in new[] { "Front", "Rear" }) { body_part("Leg" + side + part, 4, new Vector3(0, -.23f, 0), new Vector3(.14f, .45f, .16f)); body_part("Knee" + side + part, 2, new Vector3(0, -.22f, 0), new Vector3(.12f, .42f, .14f)); }
+                    bodyPart("Shoulder" + side, 2, new Vector3(side == "L" ? -.06f : .06f, -.1f, 0), new Vector3(.14f, .26f, .16f));
+                    bodyPart("Elbow" + side, 1.5f, new Vector3(side == "L" ? -.07f : .07f, -.07f, 0), new Vector3(.18f, .2f, .14f));
+                    bodyPart("Thigh" + side, 3, new Vector3(side == "L" ? -.1f : .1f, -.2f, .1f), new Vector3(.18f, .4f, .22f));
+                    foreach (var part in new[] { "Front", "Rear" }) { bodyPart("Leg" + side + part, 4, new Vector3(0, -.23f, 0), new Vector3(.14f, .45f, .16f)); bodyPart("Knee" + side + part, 2, new Vector3(0, -.22f, 0), new Vector3(.12f, .42f, .14f)); }
                 }
                 // Each part is jointed to its nearest physical ancestor with angular limits; the saddle is fixed to the horse pelvis.
                 foreach (var jointed in rigid)
