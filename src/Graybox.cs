@@ -211,8 +211,8 @@ namespace Timpanist {
             Transform visual = Content.Anchor(model, "TimpanistGraybox", Vector3.zero);
             // When Presentation supplies the visual, BuildVisual and GrayboxMotion are both
             // skipped.
-            bool cached = Presentation.TryBuild(visual, template);
-            if (!cached) BuildVisual(visual, template);
+            bool presented = Presentation.TryBuild(visual, template);
+            if (!presented) BuildVisual(visual, template);
             var renderers = visual.GetComponentsInChildren<Renderer>(true);
             var infos = new CharacterModel.RendererInfo[renderers.Length];
             // Each renderer info is built from the renderer's current shared material, so the
@@ -255,7 +255,7 @@ namespace Timpanist {
             var skinController = model.GetComponent<ModelSkinController>() ??
                 model.gameObject.AddComponent<ModelSkinController>();
             skinController.skins = new[] { skin };
-            if (!cached) visual.gameObject.AddComponent<GrayboxMotion>();
+            if (!presented) visual.gameObject.AddComponent<GrayboxMotion>();
             var locator = model.GetComponent<ChildLocator>();
             var list = new System.Collections.Generic.List<ChildLocator.NameTransformPair>();
             // Every transform under the visual is registered by name, including anchors; where

@@ -29,8 +29,8 @@ namespace Timpanist
         {
             return Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets", name);
         }
-        static Vector3 V(BinaryReader r) { return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
-        static string S(BinaryReader r) {
+        static Vector3 ReadVector(BinaryReader r) { return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
+        static string ReadName(BinaryReader r) {
             // Name lengths are capped at 256 bytes so a corrupt length cannot trigger a huge read.
             int n = r.ReadInt32(); if (n < 0 || n > 256) throw new InvalidDataException("Invalid node name");
             return Encoding.UTF8.GetString(r.ReadBytes(n)); }
@@ -61,9 +61,9 @@ namespace Timpanist
             if (lod == 0) bones = new Transform[boneCount];
             else if (boneCount != bones.Length) throw new InvalidDataException("LOD skeleton mismatch");
             for (int b = 0; b < boneCount; b++) {
-                string name = S(r); int parent = r.ReadInt32(); Vector3 lp = V(r);
+                string name = ReadName(r); int parent = r.ReadInt32(); Vector3 lp = ReadVector(r);
                 Quaternion lq = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                Vector3 ls = V(r);
+                Vector3 ls = ReadVector(r);
                 // Parents must come before their children, with -1 meaning the root. This
                 // guarantees bones[parent] already exists when the bone is created.
                 if (parent >= b || parent < -1) throw new InvalidDataException("Skeleton order");
@@ -79,12 +79,12 @@ namespace Timpanist
             for (int p = 0; p < partCount; p++) {
                 // The part name is read and discarded. Every vertex in a part is rigidly bound to
                 // one bone with weight 1.
-                S(r); int bone = r.ReadInt32(), material = r.ReadInt32(), vc = r.ReadInt32();
+                ReadName(r); int bone = r.ReadInt32(), material = r.ReadInt32(), vc = r.ReadInt32();
                 if (bone < 0 || bone >= boneCount || material < 0 || material >= 8 || vc < 0 || vc > 65000)
                     throw new InvalidDataException("Mesh budget");
                 int baseVertex = vertices.Count;
                 for (int v = 0; v < vc; v++) {
-                    vertices.Add(V(r)); normals.Add(V(r));
+                    vertices.Add(ReadVector(r)); normals.Add(ReadVector(r));
                     weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1f });
                 }
                 int ic = r.ReadInt32(); if (ic < 0 || ic > 120000 || ic % 3 != 0) throw new InvalidDataException("Triangle budget");
